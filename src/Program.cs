@@ -15,6 +15,13 @@ namespace Install
         [STAThread]
         static void Main(string[] args)
         {
+            // Mono compiles Main before this class's static constructor hooks the resolver, and
+            // compiling the wizard's code loads Newtonsoft.Json, so that code is in start.
+            start(args);
+        }
+
+        static void start(string[] args)
+        {
             String exepath;
             // The first argument, whatever it is, is taken as the package path; with no arguments
             // the installer reads its own executable.

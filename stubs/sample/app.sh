@@ -1,0 +1,3 @@
+#!/bin/sh
+# The sample application: records that it was started.
+date > started.txt
