@@ -16,6 +16,8 @@ namespace Install
         const string uninstallKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\";
         const int chunkSize = 1 << 20;
 
+        static string appKey { get { return uninstallKey + (string)setupFile.json["appRegKey"]; } }
+
         public static bool FolderFreeBytes(string folder, out ulong userFree, out ulong totalSize)
         {
             try
@@ -35,7 +37,8 @@ namespace Install
 
         /// <summary>
         /// Writes each entry to destPath\name in chunks, moving the progress bar. False when the
-        /// user stops the install or a file can't be written.
+        /// user stops the install during copying or a file can't be written; the caller checks
+        /// for a stop once more after it.
         /// </summary>
         public static bool installFiles(string destPath, JObject[] list, ulong totalSize)
         {
@@ -74,7 +77,7 @@ namespace Install
                 MainForm.installingMsgBox(e.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
-            return !MainForm.isInstallingStopped();
+            return true;
         }
 
         /// <summary>
@@ -86,7 +89,7 @@ namespace Install
             try
             {
                 File.WriteAllText(Path.Combine(destPath, "uninstall.json"), paramsJson);
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(uninstallKey + (string)setupFile.json["appRegKey"]))
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(appKey))
                 {
                     key.SetValue("DisplayName", (string)setupFile.json["appName"]);
                     key.SetValue("InstallLocation", destPath);
@@ -104,7 +107,7 @@ namespace Install
 
         public static string GetLastInstallDir()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(uninstallKey + (string)setupFile.json["appRegKey"]))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(appKey))
             {
                 return key == null ? "" : (string)key.GetValue("InstallLocation", "");
             }
