@@ -439,7 +439,7 @@ namespace Install
                         try{
                             rkey = Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\services\\" + (string)rc["name"], true);
                             if (rkey != null){
-                              rkey.DeleteValue("DeleteFlag");
+                              rkey.DeleteValue("DeleteFlag", false);
                               rkey.Close();
                             }
                         }catch (System.Exception){
@@ -457,11 +457,11 @@ namespace Install
                     }
                     if((string)rc["start"] == "auto"){
                         ServiceController sc = new ServiceController((string)rc["name"]);
-                        if(sc.Status != ServiceControllerStatus.Running){
-                            try{
+                        try{
+                            if(sc.Status != ServiceControllerStatus.Running){
                                 sc.Start();
-                            }catch (System.Exception){
                             }
+                        }catch (System.Exception){
                         }
                     }
                 } else {
@@ -646,7 +646,7 @@ namespace Install
                     backButton.Visible = false;
                     nextButton.Text = (string)cfg["finishButton"];
                     cancelButton.Enabled = false;
-                    if (installingState == 5 || update){
+                    if (installingState == 5){
                         JObject act = (JObject)cfg["successAction"];
                         if (act != null && (!update || act["noUpdate"] == null))
                         {
@@ -669,8 +669,8 @@ namespace Install
                     } else {
                         finishAction = null;
                     }
-                    // A silent update presses Finish by itself, running the success action unless
-                    // "noUpdate" is set.
+                    // A silent update presses Finish by itself, running the success action after a
+                    // successful install unless "noUpdate" is set.
                     if (update){
                         nextButtonClicked();
                     }
@@ -824,7 +824,9 @@ namespace Install
                 JArray arrItems = (JArray)startMenu["items"];
                 foreach (JObject item in arrItems)
                 {
-                    createLink(folderName, System.IO.Path.Combine(folder, folderName + ".lnk"), Path.Combine(destPath, (string)item["program"]));
+                    // Each item's link is named after its own "title", or the menu's title.
+                    string itemName = (string)item["title"] ?? folderName;
+                    createLink(itemName, System.IO.Path.Combine(folder, itemName + ".lnk"), Path.Combine(destPath, (string)item["program"]));
                 }
             }
             return true;

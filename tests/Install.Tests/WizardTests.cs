@@ -162,7 +162,8 @@ namespace Install.Tests
         [Fact]
         public void InstallCopiesFilesRegistersAndRunsTheSteps()
         {
-            open(pack(null, src => File.WriteAllBytes(Path.Combine(src, "bin", "big.dat"), new byte[5000])));
+            open(pack(setup => ((JArray)setup["startMenu"]["items"]).Add(new JObject { ["title"] = "Configure", ["program"] = "postinstall.sh" }),
+                src => File.WriteAllBytes(Path.Combine(src, "bin", "big.dat"), new byte[5000])));
             for (int i = 0; i < 4; i++)
             {
                 click("nextButton");
@@ -177,6 +178,7 @@ namespace Install.Tests
             Assert.True(File.Exists(Path.Combine(dest, "installed.txt")));
             string link = Path.Combine(temp, "Start Menu", "Programs", "Sample App", "Sample App.lnk");
             Assert.Contains("Target=" + Path.Combine(dest, "app.sh"), File.ReadAllLines(link));
+            Assert.Contains("Target=" + Path.Combine(dest, "postinstall.sh"), File.ReadAllLines(Path.Combine(Path.GetDirectoryName(link), "Configure.lnk")));
             JObject uninstall = JObject.Parse(File.ReadAllText(Path.Combine(dest, "uninstall.json")));
             Assert.Equal(dest, (string)uninstall["destPath"]);
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(regKey))
@@ -227,6 +229,7 @@ namespace Install.Tests
                 driver["name"] = "SampleDrv";
                 driver["binpath"] = "system32\\drivers\\sample.sys";
                 driver["group"] = "";
+                driver["start"] = "auto";
                 driver.Remove("description");
                 steps.Add(driver);
             });
@@ -238,7 +241,7 @@ namespace Install.Tests
             Assert.Equal(new[] {
                 "create SampleSvc type= own start= demand error= normal binpath= " + Path.Combine(dest, "app.sh") + " displayname= Sample Service group= SampleGroup",
                 "description SampleSvc Sample App service",
-                "create SampleDrv type= own start= demand error= normal binpath= system32\\drivers\\sample.sys displayname= Sample Service"
+                "create SampleDrv type= own start= auto error= normal binpath= system32\\drivers\\sample.sys displayname= Sample Service"
             }, File.ReadAllLines(Path.Combine(temp, "services.txt")));
         }
 
