@@ -136,7 +136,7 @@ namespace Install
                     }
                     // Each entry without "ignore" must carry a two-element "rename" array [from,
                     // to]. Repeating the same "from" throws on Dictionary.Add.
-                    JArray arrRenameFiles = ((JArray)rc["rename"]);
+                    JArray arrRenameFiles = (JArray)rc["rename"];
                     renameFiles.Add((string)arrRenameFiles[0], (string)arrRenameFiles[1]);
                 }
             }
@@ -202,7 +202,7 @@ namespace Install
             if (val > 1000){
                 return (val / 1000).ToString() + "." + ((val % 1000) / 100) + "KB";
             }
-            return ((Int64)val).ToString() + "B";
+            return val.ToString() + "B";
         }
 
 
@@ -230,7 +230,7 @@ namespace Install
             infoText.Visible = true;
         }
 
-        Newtonsoft.Json.Linq.JObject cfg;
+        JObject cfg;
 
         void EulaPage(Panel panel)
         {
@@ -532,7 +532,7 @@ namespace Install
                 if(!isInstallingStopped() && createStartMenu(ref uninstallParams)){
                     // The uninstaller gets the size in KB. For example, 5,000,000 bytes / 1024 =
                     // 4882.
-                    if(Install.CreateUninstaller(destPath, (int)(installFilesSize/1024), JsonConvert.SerializeObject((JObject)uninstallParams))){
+                    if(Install.CreateUninstaller(destPath, (int)(installFilesSize/1024), JsonConvert.SerializeObject(uninstallParams))){
                         if (runPlugins()){
                             ok = true;
                         }
@@ -814,7 +814,7 @@ namespace Install
             }
             // 260 characters is MAX_PATH, the buffer size this shell call expects.
             StringBuilder psz = new StringBuilder(260);
-            SHGetSpecialFolderPath(IntPtr.Zero, psz, (int)CSIDL_COMMON_PROGRAMS, false);
+            SHGetSpecialFolderPath(IntPtr.Zero, psz, CSIDL_COMMON_PROGRAMS, false);
             if (!String.IsNullOrEmpty(psz.ToString())){
                 string folderName = (string)startMenu["title"];
                 string folder = System.IO.Path.Combine(psz.ToString(), folderName);
@@ -834,7 +834,7 @@ namespace Install
         void createDesktopIcon(bool delete = false)
         {
             StringBuilder psz = new StringBuilder(260);
-            SHGetSpecialFolderPath(IntPtr.Zero, psz, (int)CSIDL_DESKTOP, false);
+            SHGetSpecialFolderPath(IntPtr.Zero, psz, CSIDL_DESKTOP, false);
             if (!String.IsNullOrEmpty(psz.ToString())){
                 string linkFnm = Path.Combine(psz.ToString(), getAppName() + ".lnk");
                 if (delete){
