@@ -106,8 +106,7 @@ namespace Install
             panel.Controls.Add(lab2);
             // Both caption labels are given the wider width, so the two value labels below start
             // at the same x.
-            Size szLab = lab2.Size;
-            if(szLab.Width > lab1.Size.Width){
+            if(lab2.Size.Width > lab1.Size.Width){
                 lab1.AutoSize = false;
                 lab1.Size = new Size(lab2.Size.Width, lab2.Size.Height);
             } else {
@@ -388,7 +387,6 @@ namespace Install
         /// </summary>
         private static string runSystemCommand(string program, string args)
         {
-            string result = "";
             try
             {
                 Process proc = new Process();
@@ -404,7 +402,7 @@ namespace Install
             {
                 return e.ToString();
             }
-            return result;
+            return "";
         }
 
         JObject finishAction;
@@ -492,8 +490,7 @@ namespace Install
                     }
                     sc.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 30));
                 }
-            }catch (System.Exception e){
-                e.ToString();
+            }catch (System.Exception){
             }
             return true;
         }
