@@ -94,41 +94,41 @@ namespace Install
             panel.Controls.Add(labDir);
             labDir.BringToFront();
 
-            Label lab1 = new Label();
-            lab1.Location = new Point(20, nY + 80);
-            lab1.AutoSize = true;
-            lab1.Text = (string)cfg["instSize"];
-            panel.Controls.Add(lab1);
-            Label lab2 = new Label();
-            lab2.Location = new Point(20, nY + 97);
-            lab2.AutoSize = true;
-            lab2.Text = (string)cfg["freeSpace"];
-            panel.Controls.Add(lab2);
+            Label instSizeLab = new Label();
+            instSizeLab.Location = new Point(20, nY + 80);
+            instSizeLab.AutoSize = true;
+            instSizeLab.Text = (string)cfg["instSize"];
+            panel.Controls.Add(instSizeLab);
+            Label freeSpaceLab = new Label();
+            freeSpaceLab.Location = new Point(20, nY + 97);
+            freeSpaceLab.AutoSize = true;
+            freeSpaceLab.Text = (string)cfg["freeSpace"];
+            panel.Controls.Add(freeSpaceLab);
             // Both caption labels are given the wider width, so the two value labels below start
             // at the same x.
-            if(lab2.Size.Width > lab1.Size.Width){
-                lab1.AutoSize = false;
-                lab1.Size = new Size(lab2.Size.Width, lab2.Size.Height);
+            if(freeSpaceLab.Size.Width > instSizeLab.Size.Width){
+                instSizeLab.AutoSize = false;
+                instSizeLab.Size = new Size(freeSpaceLab.Size.Width, freeSpaceLab.Size.Height);
             } else {
-                lab2.AutoSize = false;
-                lab2.Size = new Size(lab1.Size.Width, lab1.Size.Height);
+                freeSpaceLab.AutoSize = false;
+                freeSpaceLab.Size = new Size(instSizeLab.Size.Width, instSizeLab.Size.Height);
             }
 
             List<string> ignoreFiles = new List<string>();
             Dictionary<string, string> renameFiles = new Dictionary<string, string>();
             // 6.2.9200 is the Windows 8 version number. It selects which rule list, "if_ge_win8"
             // or "if_lt_win8", filters the package.
-            System.Version osVersion = new System.Version("6.2.9200.0");
-            JArray arrFunc;
-            if(Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= osVersion){
-                arrFunc = (JArray)cfg["if_ge_win8"];
+            System.Version win8Version = new System.Version("6.2.9200.0");
+            JArray arrRules;
+            if(Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= win8Version){
+                arrRules = (JArray)cfg["if_ge_win8"];
             } else {
-                arrFunc = (JArray)cfg["if_lt_win8"];
+                arrRules = (JArray)cfg["if_lt_win8"];
             }
-            if (arrFunc != null){
-                for (int i = 0; i < arrFunc.Count; i++)
+            if (arrRules != null){
+                for (int i = 0; i < arrRules.Count; i++)
                 {
-                    JObject rc = (JObject)arrFunc[i];
+                    JObject rc = (JObject)arrRules[i];
                     if (rc["ignore"] != null){
                         ignoreFiles.Add((string)rc["ignore"]);
                         continue;
@@ -145,13 +145,13 @@ namespace Install
                 JObject rc = installFilesList[i];
                 installFilesSize += (ulong)rc["size"];
             }
-            Label lab3 = new Label();
-            lab3.Location = new Point(20 + lab2.Size.Width + 5, nY + 80);
-            lab3.AutoSize = true;
-            lab3.Text = spaceStr(installFilesSize);
-            panel.Controls.Add(lab3);
+            Label instSizeLabVal = new Label();
+            instSizeLabVal.Location = new Point(20 + freeSpaceLab.Size.Width + 5, nY + 80);
+            instSizeLabVal.AutoSize = true;
+            instSizeLabVal.Text = spaceStr(installFilesSize);
+            panel.Controls.Add(instSizeLabVal);
             this.freeSpaceLabVal = new Label();
-            freeSpaceLabVal.Location = new Point(20 + lab2.Size.Width + 5, nY + 97);
+            freeSpaceLabVal.Location = new Point(20 + freeSpaceLab.Size.Width + 5, nY + 97);
             freeSpaceLabVal.AutoSize = true;
             panel.Controls.Add(freeSpaceLabVal);
             browse.Click += (object s, EventArgs e) =>

@@ -22,16 +22,16 @@ namespace Install
 
         static void start(string[] args)
         {
-            String exepath;
+            String packagePath;
             // The first argument, whatever it is, is taken as the package path; with no arguments
             // the installer reads its own executable.
             if (args.Length >= 1)
             {
-                exepath = args[0];
+                packagePath = args[0];
             }
             else
             {
-                exepath = Application.ExecutablePath;
+                packagePath = Application.ExecutablePath;
             }
             bool update = false;
             for (int i = 0; i < args.Length; i++)
@@ -45,15 +45,15 @@ namespace Install
                 if (args[i].StartsWith("/prc:"))
                 {
                     try {
-                        Process wnd = Process.GetProcessById(int.Parse(args[i].Substring(5)));
-                        wnd.WaitForExit();
+                        Process process = Process.GetProcessById(int.Parse(args[i].Substring(5)));
+                        process.WaitForExit();
                     } catch (Exception)
                     {
 
                     }
                 }
             }
-            if (!setupFile.init(exepath))
+            if (!setupFile.init(packagePath))
             {
                 MessageBox.Show("Setup file corrupted");
                 return;
